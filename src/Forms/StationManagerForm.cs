@@ -83,7 +83,7 @@ namespace PackagingRecorderWin.Forms
             // Ô tìm kiếm
             txtSearch = new TextBox
             {
-                PlaceholderText = "🔍 Tìm kiếm theo tên hoặc IP",
+                AccessibleName = "🔍 Tìm kiếm theo tên hoặc IP",
                 Width = 200,
                 Margin = new Padding(0, 3, 10, 0)
             };

@@ -1,0 +1,5 @@
+namespace PackagingRecorderWin.Services;
+
+public interface IIPCameraService
+{
+}

@@ -1,0 +1,6 @@
+namespace PackagingRecorderWin.Services;
+
+// TODO: filled by its own issue
+public class SoundService
+{
+}

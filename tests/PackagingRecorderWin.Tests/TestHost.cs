@@ -1,0 +1,41 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using PackagingRecorderWin.Data;
+
+namespace PackagingRecorderWin.Tests;
+
+/// <summary>
+/// A service provider wired like Program's, over a temporary database and the given settings.
+/// </summary>
+public sealed class TestHost : IDisposable
+{
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "prw-tests-" + Guid.NewGuid().ToString("N"));
+    public IServiceProvider Services { get; }
+    public IConfiguration Config { get; }
+
+    public TestHost(Dictionary<string, string?>? settings = null, Action<ServiceCollection>? register = null)
+    {
+        Directory.CreateDirectory(Folder);
+        var values = new Dictionary<string, string?> { ["VideoStorage:BasePath"] = Path.Combine(Folder, "Videos") };
+        foreach (var kv in settings ?? new()) values[kv.Key] = kv.Value;
+        Config = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
+        var services = new ServiceCollection();
+        services.AddSingleton(Config);
+        services.AddLogging();
+        services.AddDbContext<AppDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(Folder, "test.db")}"));
+        register?.Invoke(services);
+        Services = services.BuildServiceProvider();
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        db.Database.EnsureCreated();
+        db.EnsureUploadColumnsExist();
+    }
+
+    public AppDbContext NewDb() => Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Folder, true); } catch { }
+    }
+}
