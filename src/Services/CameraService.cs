@@ -1,6 +1,130 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
 namespace PackagingRecorderWin.Services;
 
-// TODO: filled by its own issue
+/// <summary>
+/// 카메라 = FFmpeg 입력 (dshow 장치, rtsp/http URL, 파일). 프레임을 BGR24로 디코드해 미리보기에 넘기고,
+/// 녹화 중이면 같은 프레임을 인코더 FFmpeg의 stdin에 쓴다.
+/// </summary>
 public class CameraService
 {
+    public const int Width = 1280, Height = 720;
+    private const int FrameBytes = Width * Height * 3;
+
+    private readonly ILogger<CameraService> _logger;
+    private readonly string _ffmpeg, _preset;
+    private readonly int _fps, _crf;
+    private readonly object _lock = new();
+    private readonly List<Process> _decoders = new();
+    private RecordingSession? _rec;
+
+    /// <summary>(isCloseUp, frame): the handler owns the frame and disposes it</summary>
+    public event Action<bool, Bitmap>? FrameReceived;
+
+    public bool IsRecording => _rec != null;
+
+    public CameraService(IConfiguration config, ILogger<CameraService> logger)
+    {
+        _logger = logger;
+        _ffmpeg = config["FFmpeg:Path"] ?? "ffmpeg";
+        _fps = config.GetValue("VideoEncoding:FrameRate", 25);
+        _crf = config.GetValue("VideoEncoding:CRF", 28);
+        _preset = config["VideoEncoding:Preset"] ?? "ultrafast";
+    }
+
+    public void StartPreview(string wideInput, string? closeInput)
+    {
+        Read(wideInput, false);
+        if (!string.IsNullOrWhiteSpace(closeInput)) Read(closeInput!, true);
+    }
+
+    private void Read(string input, bool closeUp)
+    {
+        var p = Run($"{input} -an -vf scale={Width}:{Height}:force_original_aspect_ratio=decrease,pad={Width}:{Height}:-1:-1,fps={_fps} -pix_fmt bgr24 -f rawvideo -", false);
+        lock (_lock) _decoders.Add(p);
+        new Thread(() =>
+        {
+            var buf = new byte[FrameBytes];
+            var stdout = p.StandardOutput.BaseStream;
+            while (true)
+            {
+                for (int n = 0, r; n < FrameBytes; n += r)
+                    if ((r = stdout.Read(buf, n, FrameBytes - n)) <= 0) { _logger.LogInformation("Camera input ended: {Input}", input); return; }
+                lock (_lock)
+                {
+                    var s = _rec;
+                    try { (closeUp ? s?.StdinClose : s?.StdinWide)?.Write(buf, 0, FrameBytes); }
+                    catch (IOException ex) { _logger.LogWarning(ex, "Encoder write failed"); }
+                }
+                var bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
+                var data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
+                Marshal.Copy(buf, 0, data.Scan0, FrameBytes);
+                bmp.UnlockBits(data);
+                if (FrameReceived is { } h) h(closeUp, bmp); else bmp.Dispose();
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>Closeup path null = single webcam mode. Files are written in the container their extension names (.avi).</summary>
+    public void StartRecording(string wideOutPath, string? closeOutPath)
+    {
+        var s = new RecordingSession { WideTempPath = wideOutPath, CloseTempPath = closeOutPath ?? "", SingleWebcamMode = closeOutPath == null, StartTime = DateTime.Now, IsActive = true };
+        s.FfmpegWide = Encoder(wideOutPath, s.Encoder);
+        s.StdinWide = s.FfmpegWide.StandardInput.BaseStream;
+        if (closeOutPath != null)
+        {
+            s.FfmpegClose = Encoder(closeOutPath, s.Encoder);
+            s.StdinClose = s.FfmpegClose.StandardInput.BaseStream;
+        }
+        RecordingSession? old;
+        lock (_lock) { old = _rec; _rec = s; }
+        if (old != null) _ = Finish(old);
+    }
+
+    public async Task StopRecordingAsync()
+    {
+        RecordingSession? s;
+        lock (_lock) { s = _rec; _rec = null; }
+        if (s != null) await Finish(s);
+    }
+
+    private Task Finish(RecordingSession s)
+    {
+        s.IsActive = false;
+        // stdin EOF -> FFmpeg writes the trailer and exits
+        s.StdinWide.Close();
+        s.StdinClose?.Close();
+        return Task.Run(() => { s.FfmpegWide!.WaitForExit(); s.FfmpegClose?.WaitForExit(); });
+    }
+
+    public void Stop()
+    {
+        _ = StopRecordingAsync();
+        lock (_lock)
+        {
+            foreach (var p in _decoders)
+                try { p.Kill(); } catch { }
+            _decoders.Clear();
+        }
+    }
+
+    private Process Encoder(string outPath, string encoder) =>
+        Run($"-y -f rawvideo -pix_fmt bgr24 -s {Width}x{Height} -framerate {_fps} -i - -c:v {encoder} -preset {_preset} -crf {_crf} -pix_fmt yuv420p \"{outPath}\"", true);
+
+    private Process Run(string args, bool stdin)
+    {
+        var p = new Process
+        {
+            StartInfo = new ProcessStartInfo(_ffmpeg, "-hide_banner -loglevel error " + args)
+            { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = stdin, RedirectStandardOutput = !stdin, RedirectStandardError = true }
+        };
+        p.ErrorDataReceived += (s, e) => { if (e.Data != null) _logger.LogWarning("ffmpeg: {Line}", e.Data); };
+        p.Start();
+        p.BeginErrorReadLine();
+        return p;
+    }
 }
