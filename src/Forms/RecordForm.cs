@@ -24,7 +24,7 @@ public class RecordForm : Form
     private readonly Button btnStart = new() { Text = "▶ Bắt đầu", AutoSize = true }, btnStop = new() { Text = "■ Dừng", AutoSize = true, Enabled = false };
     private readonly Label lblCount = L(""), lblStatus = L("");
     private readonly PictureBox picWide = Pic(), picClose = Pic();
-    private readonly bool[] _painting = new bool[2];
+    private readonly int[] _painted = new int[2];
     private PackagingSession? _session;
     private PackageVideo? _current;
     private string? _lastCode;
@@ -38,9 +38,8 @@ public class RecordForm : Form
         _camera = Get<CameraService>();
         _qr = Get<QrScanService>();
         _sound = Get<SoundService>();
-        var config = Get<IConfiguration>();
-        _wide = config["Camera:WideInput"];
-        _close = config["Camera:CloseUpInput"];
+        _wide = Get<IConfiguration>()["Camera:WideInput"];
+        _close = Get<IConfiguration>()["Camera:CloseUpInput"];
         _single = string.IsNullOrWhiteSpace(_close);
 
         Text = "Ghi hình (USB)";
@@ -102,13 +101,13 @@ public class RecordForm : Form
         await work(scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
-    // Luồng camera: quét mã, vẽ khung (bỏ khung khi UI bận), NO_SCAN_TIMEOUT
+    // Luồng camera: quét mã, vẽ ≤ 10 khung/giây, NO_SCAN_TIMEOUT
     private void OnFrame(bool closeUp, Bitmap frame)
     {
         var code = _qr.TryScan(frame);
         int i = closeUp ? 1 : 0;
-        if (_painting[i] && code == null) { frame.Dispose(); return; }
-        _painting[i] = true;
+        if (code == null && Environment.TickCount - _painted[i] < 100) { frame.Dispose(); return; }
+        _painted[i] = Environment.TickCount;
         try
         {
             BeginInvoke(new Action(async () =>
@@ -116,12 +115,11 @@ public class RecordForm : Form
                 var box = closeUp ? picClose : picWide;
                 box.Image?.Dispose();
                 box.Image = frame;
-                _painting[i] = false;
                 if (code != null) { _lastScan = DateTime.Now; await HandleCodeAsync(code); }
                 else if (_current != null && (DateTime.Now - _lastScan).TotalMilliseconds > _qr.NoScanTimeoutMs) await RunAsync(StopClipAsync);
             }));
         }
-        catch (InvalidOperationException) { frame.Dispose(); } // form đã đóng
+        catch (InvalidOperationException) { frame.Dispose(); }
     }
 
     private async Task HandleCodeAsync(string code)
@@ -142,7 +140,7 @@ public class RecordForm : Form
             _current = video;
             _lastScan = DateTime.Now;
             _sound.PlayScan();
-            lblStatus.Text = "🔴 Đang ghi: " + code;
+            lblStatus.Text = "● Đang ghi: " + code;
         });
     }
 
@@ -155,7 +153,6 @@ public class RecordForm : Form
         lblStatus.Text = "✔ Đã lưu: " + video.TrackingNumber;
         await UpdateCountAsync();
         _sound.PlaySuccess();
-        // nền: ghép, ảnh thu nhỏ, tải lên
         _ = Task.Run(async () =>
         {
             try

@@ -7,8 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace PackagingRecorderWin.Services;
 
 /// <summary>
-/// 카메라 = FFmpeg 입력 (dshow 장치, rtsp/http URL, 파일). 프레임을 BGR24로 디코드해 미리보기에 넘기고,
-/// 녹화 중이면 같은 프레임을 인코더 FFmpeg의 stdin에 쓴다.
+/// 카메라 = FFmpeg 입력 (dshow, rtsp/http URL, 파일). BGR24 프레임을 미리보기로 넘기고 녹화 중이면 인코더 stdin에 쓴다
 /// </summary>
 public class CameraService
 {
@@ -24,8 +23,6 @@ public class CameraService
 
     /// <summary>(isCloseUp, frame): the handler owns the frame and disposes it</summary>
     public event Action<bool, Bitmap>? FrameReceived;
-
-    public bool IsRecording => _rec != null;
 
     public CameraService(IConfiguration config, ILogger<CameraService> logger)
     {
@@ -58,7 +55,7 @@ public class CameraService
                 {
                     var s = _rec;
                     try { (closeUp ? s?.StdinClose : s?.StdinWide)?.Write(buf, 0, FrameBytes); }
-                    catch (IOException ex) { _logger.LogWarning(ex, "Encoder write failed"); }
+                    catch (IOException ex) { _logger.LogWarning(ex, "Encoder write"); }
                 }
                 var bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
                 var data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
@@ -69,9 +66,10 @@ public class CameraService
         }) { IsBackground = true }.Start();
     }
 
-    /// <summary>Closeup path null = single webcam mode. Files are written in the container their extension names (.avi).</summary>
+    /// <summary>closeOutPath null = single webcam mode; container from the extension (.avi)</summary>
     public void StartRecording(string wideOutPath, string? closeOutPath)
     {
+        _ = StopRecordingAsync();
         var s = new RecordingSession { WideTempPath = wideOutPath, CloseTempPath = closeOutPath ?? "", SingleWebcamMode = closeOutPath == null, StartTime = DateTime.Now, IsActive = true };
         s.FfmpegWide = Encoder(wideOutPath, s.Encoder);
         s.StdinWide = s.FfmpegWide.StandardInput.BaseStream;
@@ -80,9 +78,7 @@ public class CameraService
             s.FfmpegClose = Encoder(closeOutPath, s.Encoder);
             s.StdinClose = s.FfmpegClose.StandardInput.BaseStream;
         }
-        RecordingSession? old;
-        lock (_lock) { old = _rec; _rec = s; }
-        if (old != null) _ = Finish(old);
+        lock (_lock) _rec = s;
     }
 
     public async Task StopRecordingAsync()
