@@ -145,7 +145,7 @@ namespace PackagingRecorderWin.Forms
                 Padding = new Padding(5)
             };
             layout3.Controls.Add(new Label { Text = "Trạng thái:", Font = new Font("Segoe UI", 9F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleRight }, 0, 0);
-            lblStatus = new Label { Text = "Đang kiểm tra...", Font = new Font("Segoe UI", 9F, FontStyle.Bold) };
+            lblStatus = new Label { Text = "Đang kiểm tra...", Font = new Font("Segoe UI", 9F, FontStyle.Bold), Dock = DockStyle.Fill };
             layout3.Controls.Add(lblStatus, 1, 0);
             layout3.Controls.Add(new Label { Text = "Chi tiết:", Font = new Font("Segoe UI", 9F, FontStyle.Bold), TextAlign = ContentAlignment.TopRight }, 0, 1);
             txtDetails = new RichTextBox { ReadOnly = true, BackColor = Color.FromArgb(250, 250, 250), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 9F), Dock = DockStyle.Fill, Height = 120 };
