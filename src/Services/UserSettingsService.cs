@@ -20,15 +20,12 @@ public class UserSettingsService : IUserSettingsService
 
     public UserSettings Load()
     {
-        var path = GetSettingsFilePath();
-        // 아직 저장된 적이 없으면 appsettings.json의 현재 값으로 시작
-        if (!File.Exists(path))
-        {
-            var settings = new UserSettings();
-            _config.Bind(settings);
-            return settings;
-        }
-        return JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(path)) ?? new UserSettings();
+        // 현재 설정 위에 저장된 파일을 병합 (파일에 없는 키는 appsettings.json 값)
+        var settings = new UserSettings();
+        new ConfigurationBuilder().AddConfiguration(_config)
+            .AddJsonFile(GetSettingsFilePath(), optional: true, reloadOnChange: false)
+            .Build().Bind(settings);
+        return settings;
     }
 
     public void Save(UserSettings settings)
