@@ -65,7 +65,11 @@ public class MainForm : Form
     // Raised from the cleanup timer's thread, so the UI is updated through BeginInvoke.
     private void OnLowDiskSpace(object? sender, LowDiskSpaceEventArgs e)
     {
-        if (!IsHandleCreated) return;
+        if (!IsHandleCreated)
+        {
+            Shown += (s, _) => OnLowDiskSpace(sender, e);
+            return;
+        }
         BeginInvoke(new Action(() =>
         {
             lblWarning.Text = $"⚠ Dung lượng trống thấp: còn {e.FreeSpaceGB} GB (ngưỡng {e.ThresholdGB} GB)";

@@ -14,6 +14,9 @@ public sealed class TestHost : IDisposable
     public IServiceProvider Services { get; }
     public IConfiguration Config { get; }
 
+    // Backups and the licence file go under the app data folder: keep the tests' own.
+    static TestHost() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "prw-tests-data"));
+
     public TestHost(Dictionary<string, string?>? settings = null, Action<ServiceCollection>? register = null)
     {
         Directory.CreateDirectory(Folder);
