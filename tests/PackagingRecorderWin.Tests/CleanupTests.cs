@@ -7,7 +7,6 @@ namespace PackagingRecorderWin.Tests;
 
 public class CleanupTests
 {
-    // 앱 데이터 폴더를 임시 폴더로 (Mono)
 
     [Fact]
     public async Task Cleanup_purges_old_then_oversize_clips_keeps_newest_and_backups_warns_low_disk()
