@@ -235,7 +235,7 @@ namespace PackagingRecorderWin.Forms
                 // therefore sees only what was present at the last load.
                 _allStations = stations;
                 var bindingList = new BindingList<PackagingStation>(stations);
-                _bindingSource = new BindingSource(bindingList, null);
+                _bindingSource = new BindingSource(bindingList, "");
                 // Setting null first makes the grid drop its old binding and rebuild rows from the
                 // new source.
                 dgvStations.DataSource = null;
