@@ -217,7 +217,7 @@ public class VideoService(IServiceProvider serviceProvider, IStorageService stor
 
     private static string SafeName(string text) => string.Concat(text.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 
-    private static string Q(string path) => "\"" + path + "\"";
+    private static string Q(string p) => $"\"{p}\"";
 
     private bool TryDelete(string path)
     {
