@@ -1,0 +1,52 @@
+using System.Net;
+using Microsoft.Extensions.DependencyInjection;
+using PackagingRecorderWin.Models.Entities;
+using PackagingRecorderWin.Services;
+
+namespace PackagingRecorderWin.Tests;
+
+public class UploadTests
+{
+    private static async Task<(bool, VideoUploadStatus, string?)> Upload(string url = "http://127.0.0.1:9", bool enabled = true, bool files = true)
+    {
+        using var host = new TestHost(new() { ["VideoUpload:Enabled"] = $"{enabled}", ["VideoUpload:ApiUrl"] = url, ["VideoUpload:ApiKey"] = "k" },
+            s => s.AddSingleton(new HttpClient()).AddSingleton<IVideoUploadService, VideoUploadService>());
+        var v = new PackageVideo { Session = new(), WideAngleVideoPath = host.Folder + "/w.mp4", CloseUpVideoPath = host.Folder + "/c.mp4" };
+        if (files) { File.WriteAllText(v.WideAngleVideoPath, "w"); File.WriteAllText(v.CloseUpVideoPath, "c"); }
+        using (var db = host.NewDb()) { db.PackageVideos.Add(v); await db.SaveChangesAsync(); }
+        var ok = await host.Services.GetRequiredService<IVideoUploadService>().UploadVideoAsync(v.Id);
+        v = host.NewDb().PackageVideos.Find(v.Id);
+        return (ok, v.UploadStatus, v.UploadError);
+    }
+
+    [Fact]
+    public async Task Upload_status_follows_server_answer()
+    {
+        var tcp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)tcp.LocalEndpoint).Port}/";
+        tcp.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add(url);
+        server.Start();
+        var codes = new Queue<int>([200, 500]);
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var ctx = await server.GetContextAsync();
+                ctx.Response.StatusCode = ctx.Request.Headers["X-Api-Key"] == "k" ? codes.Dequeue() : 401;
+                using (var w = new StreamWriter(ctx.Response.OutputStream)) w.Write("boom");
+            }
+        });
+        Assert.Equal((true, VideoUploadStatus.Uploaded, (string?)null), await Upload(url));
+        Assert.Equal((false, VideoUploadStatus.Failed, "HTTP 500: boom"), await Upload(url));
+    }
+
+    [Fact]
+    public async Task Missing_files_fail_disabled_skips()
+    {
+        Assert.Equal((false, VideoUploadStatus.Failed, "Thiếu file wide/close trên đĩa local"), await Upload(files: false));
+        Assert.Equal((false, VideoUploadStatus.NotUploaded, (string?)null), await Upload(enabled: false));
+    }
+}
