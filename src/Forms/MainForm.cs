@@ -76,6 +76,30 @@ public class MainForm : Form
 
     private async Task CheckForUpdatesAsync()
     {
-        await Task.CompletedTask;
+        var updater = _services.GetRequiredService<IUpdateService>();
+        var info = await updater.CheckForUpdateAsync();
+        if (!info.Success || !info.HasUpdate)
+        {
+            MessageBox.Show(this, info.Success ? $"Bạn đang dùng phiên bản mới nhất ({info.CurrentVersion})." : info.Message, "Cập nhật");
+            return;
+        }
+        if (MessageBox.Show(this, $"Có phiên bản mới {info.LatestVersion} (hiện tại {info.CurrentVersion}).\n\n{info.ReleaseNotes}\n\nTải về và cài đặt ngay?",
+                "Cập nhật", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        using var dlg = new Form { Size = new Size(400, 90), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen };
+        var bar = new ProgressBar { Dock = DockStyle.Bottom };
+        dlg.Controls.Add(new Label { Text = $"Đang tải bản {info.LatestVersion}...", Dock = DockStyle.Top });
+        dlg.Controls.Add(bar);
+        dlg.Show(this);
+        try
+        {
+            var zip = await updater.DownloadUpdateAsync(info, new Progress<int>(p => bar.Value = p));
+            dlg.Close();
+            updater.ApplyUpdateAndRestart(zip, info);
+        }
+        catch (Exception ex)
+        {
+            dlg.Close();
+            MessageBox.Show(this, $"Không cập nhật được:\n{ex.Message}", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 }
