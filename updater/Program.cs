@@ -18,6 +18,7 @@ static class Program
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     if (e.Name != "") e.ExtractToFile(dest, true);
                 }
+            File.Delete(a[1]);
             var mono = Type.GetType("Mono.Runtime") != null;
             Process.Start(new ProcessStartInfo(mono ? "mono" : a[3], mono ? "\"" + a[3] + "\"" : "") { WorkingDirectory = a[2], UseShellExecute = false });
             return 0;

@@ -53,6 +53,7 @@ public class UpdateTests
         var info = new UpdateCheckResult { DownloadUrl = url, Sha256 = "4a70fe9aa6436e02c2dea340fbd1e352e4ef2d8ce6ca52ad25d4b95471fc8bf2" };
         var path = await svc.DownloadUpdateAsync(info, new Progress<int>());
         Assert.Equal(zip, File.ReadAllBytes(path));
+        File.Delete(path);
         info.Sha256 = new string('0', 64);
         await Assert.ThrowsAsync<InvalidDataException>(() => svc.DownloadUpdateAsync(info, new Progress<int>()));
     }
