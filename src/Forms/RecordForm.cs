@@ -24,7 +24,6 @@ public class RecordForm : Form
     private readonly Button btnStart = new() { Text = "▶ Bắt đầu", AutoSize = true }, btnStop = new() { Text = "■ Dừng", AutoSize = true, Enabled = false };
     private readonly Label lblCount = L(""), lblStatus = L("");
     private readonly PictureBox picWide = Pic(), picClose = Pic();
-    private readonly int[] _painted = new int[2];
     private PackagingSession? _session;
     private PackageVideo? _current;
     private string? _lastCode;
@@ -101,13 +100,10 @@ public class RecordForm : Form
         await work(scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
-    // Luồng camera: quét mã, vẽ ≤ 10 khung/giây, NO_SCAN_TIMEOUT
+    // Luồng camera: quét mã, vẽ khung, NO_SCAN_TIMEOUT
     private void OnFrame(bool closeUp, Bitmap frame)
     {
         var code = _qr.TryScan(frame);
-        int i = closeUp ? 1 : 0;
-        if (code == null && Environment.TickCount - _painted[i] < 100) { frame.Dispose(); return; }
-        _painted[i] = Environment.TickCount;
         try
         {
             BeginInvoke(new Action(async () =>

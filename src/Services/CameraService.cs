@@ -21,7 +21,7 @@ public class CameraService
     private readonly List<Process> _decoders = new();
     private RecordingSession? _rec;
 
-    /// <summary>(isCloseUp, frame): the handler owns the frame and disposes it</summary>
+    /// <summary>(isCloseUp, frame) ≤ 10/s per camera; the handler owns the frame and disposes it</summary>
     public event Action<bool, Bitmap>? FrameReceived;
 
     public CameraService(IConfiguration config, ILogger<CameraService> logger)
@@ -47,6 +47,7 @@ public class CameraService
         {
             var buf = new byte[FrameBytes];
             var stdout = p.StandardOutput.BaseStream;
+            int shown = 0;
             while (true)
             {
                 for (int n = 0, r; n < FrameBytes; n += r)
@@ -57,6 +58,9 @@ public class CameraService
                     try { (closeUp ? s?.StdinClose : s?.StdinWide)?.Write(buf, 0, FrameBytes); }
                     catch (IOException ex) { _logger.LogWarning(ex, "Encoder write"); }
                 }
+                // 미리보기/스캔용 Bitmap은 최대 10장/초
+                if (Environment.TickCount - shown < 100) continue;
+                shown = Environment.TickCount;
                 var bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
                 var data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
                 Marshal.Copy(buf, 0, data.Scan0, FrameBytes);

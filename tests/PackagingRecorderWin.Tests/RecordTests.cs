@@ -18,10 +18,10 @@ public class RecordTests
             s => s.AddSingleton<QrScanService>());
         var qr = host.Services.GetRequiredService<QrScanService>();
         using var a = Code("VN100000001", BarcodeFormat.QR_CODE);
-        using var b = Code("SPX-42", BarcodeFormat.CODE_128);
+        using var b = Code("SPX-4", BarcodeFormat.CODE_128);
         Assert.Equal("VN100000001", qr.TryScan(a));
         Assert.Null(qr.TryScan(a));
-        Assert.Equal("SPX-42", qr.TryScan(b));
+        Assert.Equal("SPX-4", qr.TryScan(b));
     }
 
     [Fact]
@@ -42,16 +42,16 @@ public class RecordTests
     }
 
     [Fact]
-    public async Task Camera_records_every_frame_of_an_ffmpeg_input_to_avi_files()
+    public async Task Camera_records_every_frame_of_ffmpeg_inputs_to_avi()
     {
         using var host = new TestHost(null, s => s.AddTransient<CameraService>());
         var cam = host.Services.GetRequiredService<CameraService>();
         int frames = 0;
-        cam.FrameReceived += (closeUp, bmp) => { Interlocked.Increment(ref frames); bmp.Dispose(); };
+        cam.FrameReceived += (c, bmp) => { Interlocked.Increment(ref frames); bmp.Dispose(); };
         string wide = Path.Combine(host.Folder, "w.avi"), close = Path.Combine(host.Folder, "c.avi");
         cam.StartRecording(wide, close);
         cam.StartPreview("-f lavfi -i testsrc2=s=640x480:r=25:d=2", "-f lavfi -i testsrc=s=320x240:r=25:d=2");
-        for (int i = 0; i < 200 && frames < 100; i++) await Task.Delay(100);
+        for (int last = -1, i = 0; i < 20 && (frames == 0 || last != frames); i++) { last = frames; await Task.Delay(1500); }
         await cam.StopRecordingAsync();
         cam.Stop();
         foreach (var file in new[] { wide, close })
