@@ -1,10 +1,131 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PackagingRecorderWin.Data;
+using PackagingRecorderWin.Models.Entities;
+using PackagingRecorderWin.Services;
+
 namespace PackagingRecorderWin.Forms;
 
-// TODO: filled by its own issue
+/// <summary>
+/// Ghi hình qua NVR: đánh dấu bắt đầu/kết thúc từng đơn, rồi tải đoạn video của kênh từ NVR và lưu
+/// </summary>
 public class RecordIPNvrForm : Form
 {
+    private readonly IServiceProvider _services;
+    private readonly IVideoService _video;
+    private readonly IDahuaNvrService _nvr;
+    private readonly ComboBox cboStation = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "StationName", Width = 160 };
+    private readonly TextBox txtOperator = new() { Text = Environment.UserName, Width = 120 };
+    private readonly NumericUpDown numChannel = new() { Minimum = 1, Maximum = 128, Width = 60 };
+    private readonly TextBox txtTracking = new() { Width = 200 };
+    private readonly ListBox lstLog = new() { Dock = DockStyle.Fill };
+    private PackagingSession? _session;
+    private (Guid Id, string Tracking, DateTime Start, int Channel)? _current;
+
     public RecordIPNvrForm(IServiceProvider services)
     {
-        Text = "RecordIPNvrForm";
+        _services = services;
+        _video = services.GetRequiredService<IVideoService>();
+        _nvr = services.GetRequiredService<IDahuaNvrService>();
+        Text = "Ghi hình qua NVR";
+        Size = new Size(900, 500);
+        StartPosition = FormStartPosition.CenterParent;
+
+        var stop = new Button { Text = "⏹ Dừng", AutoSize = true };
+        var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(5) };
+        foreach (var (label, c) in new (string, Control)[] { ("Bàn", cboStation), ("Nhân viên", txtOperator), ("Kênh NVR", numChannel), ("Mã vận đơn (Enter)", txtTracking) })
+            top.Controls.AddRange(new Control[] { new Label { Text = label, AutoSize = true, Margin = new Padding(8, 7, 0, 0) }, c });
+        top.Controls.Add(stop);
+        Controls.Add(lstLog);
+        Controls.Add(top);
+
+        cboStation.SelectedIndexChanged += (s, e) => numChannel.Value = cboStation.SelectedItem is PackagingStation st ? Math.Min(st.Id, 128) : 1;
+        txtTracking.KeyDown += async (s, e) =>
+        {
+            if (e.KeyCode != Keys.Enter) return;
+            e.SuppressKeyPress = true;
+            var tracking = txtTracking.Text.Trim();
+            txtTracking.Clear();
+            await StartParcelAsync(tracking);
+        };
+        stop.Click += (s, e) => StopParcel();
+        Load += async (s, e) =>
+        {
+            using var scope = _services.CreateScope();
+            cboStation.DataSource = await scope.ServiceProvider.GetRequiredService<AppDbContext>().PackagingStations.Where(x => x.IsActive).OrderBy(x => x.Id).ToListAsync();
+        };
+        FormClosed += async (s, e) =>
+        {
+            StopParcel();
+            await SaveSessionAsync(null);
+        };
+    }
+
+    // Kết thúc phiên cũ (nếu có) và mở phiên mới cho bàn/nhân viên (null: chỉ kết thúc)
+    private async Task SaveSessionAsync(PackagingSession? next)
+    {
+        using var scope = _services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        if (_session != null)
+        {
+            db.Attach(_session);
+            _session.Status = PackagingStatus.Completed;
+            _session.EndTime = DateTime.Now;
+        }
+        if (next != null) db.PackagingSessions.Add(next);
+        await db.SaveChangesAsync();
+        _session = next;
+    }
+
+    private async Task StartParcelAsync(string tracking)
+    {
+        var start = DateTime.Now;
+        if (tracking.Length == 0 || cboStation.SelectedItem is not PackagingStation station)
+        {
+            Log("⚠ Cần chọn bàn và nhập mã vận đơn");
+            return;
+        }
+        StopParcel();
+        try
+        {
+            if (_session?.StationId != station.Id || _session.Operator != txtOperator.Text)
+                await SaveSessionAsync(new PackagingSession { StationId = station.Id, Operator = txtOperator.Text, Status = PackagingStatus.Recording, StartTime = start });
+            var video = await _video.StartVideoAsync(_session!.Id, tracking);
+            _current = (video.Id, tracking, start, (int)numChannel.Value);
+            Log($"▶ {tracking}: bắt đầu, kênh {numChannel.Value}");
+        }
+        catch (Exception ex)
+        {
+            Log($"❌ {tracking}: {ex.Message}");
+        }
+    }
+
+    private void StopParcel()
+    {
+        if (_current is not { } c) return;
+        _current = null;
+        var end = DateTime.Now;
+        Log($"⏹ {c.Tracking}: {c.Start:HH:mm:ss} - {end:HH:mm:ss}, đang tải từ NVR...");
+        _ = Task.Run(async () =>
+        {
+            var temp = Path.Combine(Path.GetTempPath(), c.Id + ".mp4");
+            try
+            {
+                if (!await _nvr.DownloadVideoAsync(c.Channel, c.Start, end, temp))
+                    throw new Exception("tải từ NVR thất bại (xem log)");
+                var video = await _video.SaveVideoFromLocalFilesAsync(c.Id, temp, null);
+                Log($"✅ {c.Tracking}: đã lưu {video.WideAngleVideoPath} ({video.VideoDuration}s)");
+            }
+            catch (Exception ex)
+            {
+                Log($"❌ {c.Tracking}: {ex.Message}");
+            }
+        });
+    }
+
+    private void Log(string text)
+    {
+        if (IsHandleCreated && !IsDisposed)
+            BeginInvoke(new Action(() => lstLog.Items.Insert(0, $"{DateTime.Now:HH:mm:ss}  {text}")));
     }
 }
