@@ -6,16 +6,13 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>
-/// Ghi hình qua NVR: đánh dấu bắt đầu/kết thúc từng đơn, rồi tải đoạn video của kênh từ NVR và lưu
-/// </summary>
+/// <summary>Ghi hình qua NVR: đánh dấu bắt đầu/kết thúc từng đơn, rồi tải đoạn video của kênh từ NVR và lưu</summary>
 public class RecordIPNvrForm : Form
 {
     private readonly IServiceProvider _services;
     private readonly IVideoService _video;
-    private readonly IDahuaNvrService _nvr;
-    private readonly ComboBox cboStation = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "StationName", Width = 160 };
-    private readonly TextBox txtOperator = new() { Text = Environment.UserName, Width = 120 };
+    private readonly ComboBox cboStation = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "StationName" };
+    private readonly TextBox txtOperator = new() { Text = Environment.UserName };
     private readonly NumericUpDown numChannel = new() { Minimum = 1, Maximum = 128, Width = 60 };
     private readonly TextBox txtTracking = new() { Width = 200 };
     private readonly ListBox lstLog = new() { Dock = DockStyle.Fill };
@@ -26,16 +23,13 @@ public class RecordIPNvrForm : Form
     {
         _services = services;
         _video = services.GetRequiredService<IVideoService>();
-        _nvr = services.GetRequiredService<IDahuaNvrService>();
         Text = "Ghi hình qua NVR";
         Size = new Size(900, 500);
         StartPosition = FormStartPosition.CenterParent;
-
         var stop = new Button { Text = "⏹ Dừng", AutoSize = true };
-        var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(5) };
-        foreach (var (label, c) in new (string, Control)[] { ("Bàn", cboStation), ("Nhân viên", txtOperator), ("Kênh NVR", numChannel), ("Mã vận đơn (Enter)", txtTracking) })
-            top.Controls.AddRange(new Control[] { new Label { Text = label, AutoSize = true, Margin = new Padding(8, 7, 0, 0) }, c });
-        top.Controls.Add(stop);
+        var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+        foreach (var (label, c) in new (string, Control)[] { ("Bàn", cboStation), ("Nhân viên", txtOperator), ("Kênh NVR", numChannel), ("Mã vận đơn (Enter)", txtTracking), ("", stop) })
+            top.Controls.AddRange(new[] { new Label { Text = label, AutoSize = true, Margin = new Padding(8, 7, 0, 0) }, c });
         Controls.Add(lstLog);
         Controls.Add(top);
 
@@ -51,8 +45,8 @@ public class RecordIPNvrForm : Form
         stop.Click += (s, e) => StopParcel();
         Load += async (s, e) =>
         {
-            using var scope = _services.CreateScope();
-            cboStation.DataSource = await scope.ServiceProvider.GetRequiredService<AppDbContext>().PackagingStations.Where(x => x.IsActive).OrderBy(x => x.Id).ToListAsync();
+            using var db = Db();
+            cboStation.DataSource = await db.PackagingStations.Where(x => x.IsActive).OrderBy(x => x.Id).ToListAsync();
         };
         FormClosed += async (s, e) =>
         {
@@ -61,18 +55,19 @@ public class RecordIPNvrForm : Form
         };
     }
 
-    // Kết thúc phiên cũ (nếu có) và mở phiên mới cho bàn/nhân viên (null: chỉ kết thúc)
+    private AppDbContext Db() => _services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
+
+    // Kết thúc phiên hiện tại và mở phiên mới (null: chỉ kết thúc)
     private async Task SaveSessionAsync(PackagingSession? next)
     {
-        using var scope = _services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        using var db = Db();
         if (_session != null)
         {
             db.Attach(_session);
             _session.Status = PackagingStatus.Completed;
             _session.EndTime = DateTime.Now;
         }
-        if (next != null) db.PackagingSessions.Add(next);
+        if (next != null) db.Add(next);
         await db.SaveChangesAsync();
         _session = next;
     }
@@ -90,8 +85,7 @@ public class RecordIPNvrForm : Form
         {
             if (_session?.StationId != station.Id || _session.Operator != txtOperator.Text)
                 await SaveSessionAsync(new PackagingSession { StationId = station.Id, Operator = txtOperator.Text, Status = PackagingStatus.Recording, StartTime = start });
-            var video = await _video.StartVideoAsync(_session!.Id, tracking);
-            _current = (video.Id, tracking, start, (int)numChannel.Value);
+            _current = ((await _video.StartVideoAsync(_session!.Id, tracking)).Id, tracking, start, (int)numChannel.Value);
             Log($"▶ {tracking}: bắt đầu, kênh {numChannel.Value}");
         }
         catch (Exception ex)
@@ -106,20 +100,24 @@ public class RecordIPNvrForm : Form
         _current = null;
         var end = DateTime.Now;
         Log($"⏹ {c.Tracking}: {c.Start:HH:mm:ss} - {end:HH:mm:ss}, đang tải từ NVR...");
-        _ = Task.Run(async () =>
+        var temp = Path.Combine(Path.GetTempPath(), c.Id + ".mp4");
+        Task.Run(async () =>
         {
-            var temp = Path.Combine(Path.GetTempPath(), c.Id + ".mp4");
             try
             {
-                if (!await _nvr.DownloadVideoAsync(c.Channel, c.Start, end, temp))
-                    throw new Exception("tải từ NVR thất bại (xem log)");
-                var video = await _video.SaveVideoFromLocalFilesAsync(c.Id, temp, null);
-                Log($"✅ {c.Tracking}: đã lưu {video.WideAngleVideoPath} ({video.VideoDuration}s)");
+                if (!await _services.GetRequiredService<IDahuaNvrService>().DownloadVideoAsync(c.Channel, c.Start, end, temp))
+                {
+                    await _video.DeleteVideoAsync(c.Id);
+                    throw new Exception("tải từ NVR thất bại, đã bỏ đơn (xem log)");
+                }
+                var v = await _video.SaveVideoFromLocalFilesAsync(c.Id, temp, null);
+                Log($"✅ {c.Tracking}: {v.VideoDuration}s → {v.WideAngleVideoPath}");
             }
             catch (Exception ex)
             {
                 Log($"❌ {c.Tracking}: {ex.Message}");
             }
+            File.Delete(temp);
         });
     }
 
