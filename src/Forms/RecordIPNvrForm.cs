@@ -6,7 +6,7 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>Ghi hình qua NVR: đánh dấu bắt đầu/kết thúc từng đơn, rồi tải đoạn video của kênh từ NVR và lưu</summary>
+/// <summary>Ghi hình qua NVR: đánh dấu đầu/cuối từng đơn, rồi tải đoạn đó từ NVR và lưu</summary>
 public class RecordIPNvrForm : Form
 {
     private readonly IServiceProvider _services;
@@ -38,9 +38,7 @@ public class RecordIPNvrForm : Form
         {
             if (e.KeyCode != Keys.Enter) return;
             e.SuppressKeyPress = true;
-            var tracking = txtTracking.Text.Trim();
-            txtTracking.Clear();
-            await StartParcelAsync(tracking);
+            await StartParcelAsync();
         };
         stop.Click += (s, e) => StopParcel();
         Load += async (s, e) =>
@@ -48,16 +46,12 @@ public class RecordIPNvrForm : Form
             using var db = Db();
             cboStation.DataSource = await db.PackagingStations.Where(x => x.IsActive).OrderBy(x => x.Id).ToListAsync();
         };
-        FormClosed += async (s, e) =>
-        {
-            StopParcel();
-            await SaveSessionAsync(null);
-        };
+        FormClosed += async (s, e) => { StopParcel(); await SaveSessionAsync(null); };
     }
 
     private AppDbContext Db() => _services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
 
-    // Kết thúc phiên hiện tại và mở phiên mới (null: chỉ kết thúc)
+    // Đóng phiên hiện tại, mở phiên mới (nếu có)
     private async Task SaveSessionAsync(PackagingSession? next)
     {
         using var db = Db();
@@ -72,19 +66,21 @@ public class RecordIPNvrForm : Form
         _session = next;
     }
 
-    private async Task StartParcelAsync(string tracking)
+    private async Task StartParcelAsync()
     {
         var start = DateTime.Now;
-        if (tracking.Length == 0 || cboStation.SelectedItem is not PackagingStation station)
+        var tracking = txtTracking.Text.Trim();
+        txtTracking.Clear();
+        if (tracking == "" || cboStation.SelectedItem is not PackagingStation st)
         {
-            Log("⚠ Cần chọn bàn và nhập mã vận đơn");
+            Log("⚠ Chọn bàn và nhập mã vận đơn");
             return;
         }
         StopParcel();
         try
         {
-            if (_session?.StationId != station.Id || _session.Operator != txtOperator.Text)
-                await SaveSessionAsync(new PackagingSession { StationId = station.Id, Operator = txtOperator.Text, Status = PackagingStatus.Recording, StartTime = start });
+            if (_session?.StationId != st.Id || _session.Operator != txtOperator.Text)
+                await SaveSessionAsync(new() { StationId = st.Id, Operator = txtOperator.Text, Status = PackagingStatus.Recording, StartTime = start });
             _current = ((await _video.StartVideoAsync(_session!.Id, tracking)).Id, tracking, start, (int)numChannel.Value);
             Log($"▶ {tracking}: bắt đầu, kênh {numChannel.Value}");
         }
@@ -99,8 +95,8 @@ public class RecordIPNvrForm : Form
         if (_current is not { } c) return;
         _current = null;
         var end = DateTime.Now;
-        Log($"⏹ {c.Tracking}: {c.Start:HH:mm:ss} - {end:HH:mm:ss}, đang tải từ NVR...");
         var temp = Path.Combine(Path.GetTempPath(), c.Id + ".mp4");
+        Log($"⏹ {c.Tracking}: {c.Start:HH:mm:ss} - {end:HH:mm:ss}, đang tải...");
         Task.Run(async () =>
         {
             try
@@ -123,7 +119,6 @@ public class RecordIPNvrForm : Form
 
     private void Log(string text)
     {
-        if (IsHandleCreated && !IsDisposed)
-            BeginInvoke(new Action(() => lstLog.Items.Insert(0, $"{DateTime.Now:HH:mm:ss}  {text}")));
+        if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => lstLog.Items.Insert(0, $"{DateTime.Now:HH:mm:ss}  {text}")));
     }
 }
