@@ -4,7 +4,7 @@
 here=$(cd "$(dirname "$0")" && pwd)
 export MONO_IOMAP=all
 pids=()
-for server in license_server upload_server update_server nvr_server; do
+for server in license_server upload_server update_server nvr_server ipcam_server; do
   [ -f "$here/$server.py" ] && { python3 "$here/$server.py" & pids+=($!); }
 done
 [ -f "$here/cameras.sh" ] && { bash "$here/cameras.sh" & pids+=($!); }

@@ -31,15 +31,19 @@ public class RecordForm : Form
     private bool _busy, _closing;
 
     public RecordForm(IServiceProvider services)
+        : this(services, services.GetRequiredService<CameraService>(), string.IsNullOrWhiteSpace(services.GetRequiredService<IConfiguration>()["Camera:CloseUpInput"])) { }
+
+    /// <summary>camera: USB (CameraService) or a station's IP cameras (RecordIPForm)</summary>
+    protected RecordForm(IServiceProvider services, CameraService camera, bool single)
     {
         _services = services;
         _video = Get<IVideoService>();
-        _camera = Get<CameraService>();
+        _camera = camera;
         _qr = Get<QrScanService>();
         _sound = Get<SoundService>();
         _wide = Get<IConfiguration>()["Camera:WideInput"];
         _close = Get<IConfiguration>()["Camera:CloseUpInput"];
-        _single = string.IsNullOrWhiteSpace(_close);
+        _single = single;
 
         Text = "Ghi hình (USB)";
         Size = new Size(1280, 720);
@@ -83,16 +87,20 @@ public class RecordForm : Form
     private async Task StartAsync()
     {
         if (cboStation.SelectedItem is not PackagingStation station) { Warn("Vui lòng chọn bàn đóng gói."); return; }
-        if (string.IsNullOrWhiteSpace(_wide)) { Warn("Chưa cấu hình camera (Camera:WideInput)."); return; }
+        var (wide, close) = CameraInputs(station);
+        if (string.IsNullOrWhiteSpace(wide)) { Warn("Chưa cấu hình camera."); return; }
         _session = new PackagingSession { StationId = station.Id, Operator = txtOperator.Text, Status = PackagingStatus.Recording };
         await DbAsync(db => { db.Add(_session); return db.SaveChangesAsync(); });
         _camera.FrameReceived += OnFrame;
-        _camera.StartPreview(_wide, _single ? null : _close);
+        _camera.StartPreview(wide!, _single ? null : close);
         btnStart.Enabled = cboStation.Enabled = txtOperator.Enabled = false;
         btnStop.Enabled = txtTracking.Enabled = true;
         lblStatus.Text = "Đang chờ mã vận đơn...";
         txtTracking.Focus();
     }
+
+    /// <summary>FFmpeg inputs of the station's cameras</summary>
+    protected virtual (string? wide, string? close) CameraInputs(PackagingStation station) => (_wide, _close);
 
     private async Task DbAsync(Func<AppDbContext, Task> work)
     {

@@ -1,10 +1,23 @@
+using Microsoft.Extensions.DependencyInjection;
+using PackagingRecorderWin.Models.Entities;
+using PackagingRecorderWin.Services;
+
 namespace PackagingRecorderWin.Forms;
 
-// TODO: filled by its own issue
-public class RecordIPForm : Form
+/// <summary>
+/// Ghi hình bằng camera IP của bàn đã chọn (cùng luồng với RecordForm)
+/// </summary>
+public class RecordIPForm : RecordForm
 {
-    public RecordIPForm(IServiceProvider services)
+    private readonly IIPCameraService _ipCamera;
+
+    public RecordIPForm(IServiceProvider services) : this(services, services.GetRequiredService<IIPCameraService>()) { }
+
+    private RecordIPForm(IServiceProvider services, IIPCameraService ipCamera) : base(services, ipCamera.Camera, !ipCamera.HasCloseUp)
     {
-        Text = "RecordIPForm";
+        _ipCamera = ipCamera;
+        Text = "Ghi hình (IP)";
     }
+
+    protected override (string? wide, string? close) CameraInputs(PackagingStation station) => _ipCamera.GetInputs(station);
 }
