@@ -11,12 +11,6 @@ public class AppDbContext : DbContext
     public DbSet<PackagingSession> PackagingSessions => Set<PackagingSession>();
     public DbSet<PackageVideo> PackageVideos => Set<PackageVideo>();
 
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
-    {
-        modelBuilder.Entity<PackageVideo>().HasIndex(v => v.TrackingNumber);
-        modelBuilder.Entity<PackageVideo>().HasIndex(v => v.CreatedDate);
-    }
-
     /// <summary>
     /// 업로드 컬럼이 없는 예전 DB에 UploadStatus, UploadedDate, UploadError 컬럼 추가 (idempotent)
     /// </summary>

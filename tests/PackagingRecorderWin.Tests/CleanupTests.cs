@@ -7,7 +7,6 @@ namespace PackagingRecorderWin.Tests;
 
 public class CleanupTests
 {
-
     [Fact]
     public async Task Cleanup_purges_old_then_oversize_clips_keeps_newest_and_backups_warns_low_disk()
     {

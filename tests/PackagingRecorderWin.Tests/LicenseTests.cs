@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,16 +7,9 @@ namespace PackagingRecorderWin.Tests;
 
 public class LicenseTests
 {
-    private static int FreePort()
+    private static TestHost Host(string url, out LicenseService svc)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
-    }
-
-    private static TestHost Host(int port, out LicenseService svc)
-    {
-        var host = new TestHost(new() { ["License:ServerUrl"] = $"http://127.0.0.1:{port}" },
+        var host = new TestHost(new() { ["License:ServerUrl"] = url },
             s => { s.AddSingleton(new HttpClient()); s.AddSingleton<ILicenseService, LicenseService>(); });
         svc = (LicenseService)host.Services.GetRequiredService<ILicenseService>();
         svc.LicenseFilePath = Path.Combine(host.Folder, "license.json");
@@ -31,21 +22,8 @@ public class LicenseTests
     [Fact]
     public async Task Server_refusals_give_invalid_check_and_failed_activation()
     {
-        int port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         var data = Encoding.UTF8.GetBytes("{\"valid\":false,\"message\":\"Từ chối\"}");
-        _ = Task.Run(async () =>
-        {
-            for (int i = 0; i < 2; i++)
-            {
-                var ctx = await listener.GetContextAsync();
-                ctx.Response.StatusCode = 403;
-                ctx.Response.Close(data, false);
-            }
-        });
-        using var host = Host(port, out var svc);
+        using var host = Host(TestHost.Serve(_ => (403, data)), out var svc);
         var code = svc.GenerateMachineCode();
         Assert.Equal(code, svc.GenerateMachineCode());
         Store(svc, 30);
@@ -61,7 +39,7 @@ public class LicenseTests
     [Fact]
     public async Task Offline_the_stored_licence_decides_until_it_expires()
     {
-        using var host = Host(FreePort(), out var svc);
+        using var host = Host($"http://127.0.0.1:{TestHost.FreePort()}", out var svc);
         var code = svc.GenerateMachineCode();
         var r = await svc.CheckLicenseAsync(code);
         Assert.False(r.IsValid);

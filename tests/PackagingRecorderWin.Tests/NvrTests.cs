@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using PackagingRecorderWin.Services;
@@ -11,10 +10,7 @@ public class NvrTests
     // The service talks to the NVR stand-in, started here on a free port (its password: admin123).
     private static async Task<bool> DownloadAsync(string password, string output, DateTime start, DateTime end)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var port = TestHost.FreePort();
         var dir = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "stubs/nvr_server.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
         using var server = Process.Start(new ProcessStartInfo("python3", $"{dir}/stubs/nvr_server.py {port}") { UseShellExecute = false, RedirectStandardError = true });

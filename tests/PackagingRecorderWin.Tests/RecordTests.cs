@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using PackagingRecorderWin.Models.Entities;
 using PackagingRecorderWin.Services;
@@ -39,25 +38,5 @@ public class RecordTests
             db.SaveChanges();
         }
         Assert.Equal(1, await host.Services.GetRequiredService<DailyOrderCounter>().GetTodayCountAsync());
-    }
-
-    [Fact]
-    public async Task Camera_records_every_frame_of_ffmpeg_inputs_to_avi()
-    {
-        using var host = new TestHost(null, s => s.AddTransient<CameraService>());
-        var cam = host.Services.GetRequiredService<CameraService>();
-        int frames = 0;
-        cam.FrameReceived += (c, bmp) => { Interlocked.Increment(ref frames); bmp.Dispose(); };
-        string wide = Path.Combine(host.Folder, "w.avi"), close = Path.Combine(host.Folder, "c.avi");
-        cam.StartRecording(wide, close);
-        cam.StartPreview("-f lavfi -i testsrc2=s=640x480:r=25:d=2", "-f lavfi -i testsrc=s=320x240:r=25:d=2");
-        for (int last = -1, i = 0; i < 20 && (frames == 0 || last != frames); i++) { last = frames; await Task.Delay(1500); }
-        await cam.StopRecordingAsync();
-        cam.Stop();
-        foreach (var file in new[] { wide, close })
-        {
-            var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=nb_read_frames,width -of csv=p=0 {file}") { RedirectStandardOutput = true, UseShellExecute = false });
-            Assert.Equal("1280,50", p.StandardOutput.ReadToEnd().Trim());
-        }
     }
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +35,32 @@ public sealed class TestHost : IDisposable
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         db.Database.EnsureCreated();
         db.EnsureUploadColumnsExist();
+    }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
+    }
+
+    /// <summary>An in-test HTTP server on a free loopback port; answer(request) gives (status, body). Returns its URL.</summary>
+    public static string Serve(Func<HttpListenerRequest, (int, byte[])> answer)
+    {
+        var url = $"http://127.0.0.1:{FreePort()}/";
+        var http = new HttpListener();
+        http.Prefixes.Add(url);
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var c = await http.GetContextAsync();
+                (c.Response.StatusCode, var body) = answer(c.Request);
+                c.Response.Close(body, false);
+            }
+        });
+        return url;
     }
 
     public AppDbContext NewDb() => Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();

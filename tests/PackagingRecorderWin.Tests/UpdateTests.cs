@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using PackagingRecorderWin.Services;
@@ -11,22 +10,7 @@ public class UpdateTests
     // the service against an in-test server
     static IUpdateService Start(Func<HttpListenerRequest, (int, byte[])> answer, out string url)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/";
-        l.Stop();
-        var http = new HttpListener();
-        http.Prefixes.Add(url);
-        http.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var c = await http.GetContextAsync();
-                (c.Response.StatusCode, var body) = answer(c.Request);
-                c.Response.Close(body, false);
-            }
-        });
+        url = TestHost.Serve(answer);
         using var host = new TestHost(new() { ["Update:ServerUrl"] = url }, s => s.AddSingleton(new HttpClient()).AddSingleton<IUpdateService, UpdateService>());
         return host.Services.GetRequiredService<IUpdateService>();
     }

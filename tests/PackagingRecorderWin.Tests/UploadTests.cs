@@ -1,4 +1,3 @@
-using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using PackagingRecorderWin.Models.Entities;
 using PackagingRecorderWin.Services;
@@ -22,23 +21,8 @@ public class UploadTests
     [Fact]
     public async Task Upload_status_follows_server_answer()
     {
-        var tcp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)tcp.LocalEndpoint).Port}/";
-        tcp.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add(url);
-        server.Start();
         var codes = new Queue<int>([200, 500]);
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var ctx = await server.GetContextAsync();
-                ctx.Response.StatusCode = ctx.Request.Headers["X-Api-Key"] == "k" ? codes.Dequeue() : 401;
-                using (var w = new StreamWriter(ctx.Response.OutputStream)) w.Write("boom");
-            }
-        });
+        var url = TestHost.Serve(r => (r.Headers["X-Api-Key"] == "k" ? codes.Dequeue() : 401, System.Text.Encoding.UTF8.GetBytes("boom")));
         Assert.Equal((true, VideoUploadStatus.Uploaded, (string?)null), await Upload(url));
         Assert.Equal((false, VideoUploadStatus.Failed, "HTTP 500: boom"), await Upload(url));
     }
