@@ -14,7 +14,7 @@ class Camera(BaseHTTPRequestHandler):
         ff = subprocess.Popen(['ffmpeg', '-v', 'error', '-re', '-stream_loop', '-1', '-i', f'/tmp/prw-cams/{name}.mp4',
                                '-c', 'copy', '-f', 'mpegts', '-'], stdout=subprocess.PIPE)
         try:
-            while chunk := ff.stdout.read(65536):
+            while chunk := ff.stdout.read1(65536):
                 self.wfile.write(chunk)
         except OSError:
             pass

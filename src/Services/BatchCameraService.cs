@@ -10,7 +10,7 @@ namespace PackagingRecorderWin.Services;
 /// <summary>
 /// 활성 스테이션 전체의 IP 카메라 동시 녹화: 스테이션마다 자체 스캔, 세션, 클립
 /// </summary>
-public class BatchCameraService(IServiceProvider services, IVideoService video, IConfiguration config, ILogger<BatchCameraService> logger)
+public class BatchCameraService(IServiceProvider services, IVideoService video, IVideoUploadService upload, IConfiguration config, ILogger<BatchCameraService> logger)
 {
     public class Station(PackagingStation info, IIPCameraService camera, QrScanService scanner, PackagingSession session)
     {
@@ -20,6 +20,7 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         public PackagingSession Session = session;
         public PackageVideo? Current;
         public DateTime LastScan;
+        public Task Post = Task.CompletedTask;
         public SemaphoreSlim Lock = new(1, 1);
     }
 
@@ -90,9 +91,17 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         await st.Camera.Camera.StopRecordingAsync();
         await video.StopVideoAsync(clip.Id);
         StatusChanged?.Invoke(st, "✔ Đã lưu: " + clip.TrackingNumber);
-        var composite = await video.CompositeVideosAsync(clip.Id, st.Camera.HasCloseUp ? clip.TrackingNumber : null);
-        await video.GenerateThumbnailAsync(composite ?? video.GetVideoPaths(clip.WideAngleVideoPath).aviPath, clip.Id);
-        _ = services.GetRequiredService<IVideoUploadService>().UploadVideoAsync(clip.Id);
+        // nền: ghép, ảnh thu nhỏ, tải lên (bàn ghi tiếp ngay)
+        st.Post = Task.Run(async () =>
+        {
+            try
+            {
+                var composite = await video.CompositeVideosAsync(clip.Id, st.Camera.HasCloseUp ? clip.TrackingNumber : null);
+                await video.GenerateThumbnailAsync(composite ?? video.GetVideoPaths(clip.WideAngleVideoPath).aviPath, clip.Id);
+                await upload.UploadVideoAsync(clip.Id);
+            }
+            catch (Exception ex) { logger.LogError(ex, "Post-processing {Tracking}", clip.TrackingNumber); }
+        });
     }
 
     public async Task StopAsync()
@@ -100,6 +109,7 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         foreach (var st in Stations)
         {
             await OnCodeAsync(st, null);
+            await st.Post;
             st.Camera.Camera.Stop();
             st.Session.Status = PackagingStatus.Completed;
             st.Session.EndTime = DateTime.Now;
