@@ -25,7 +25,7 @@ public class VideoDownloadForm : Form
         var channel = Row("Kênh", new NumericUpDown { Minimum = 1, Maximum = 128 });
         var from = Picker("Từ", -1);
         var to = Picker("Đến", 0);
-        var output = Row("File lưu", new TextBox { Text = Path.Combine(services.GetRequiredService<IStorageService>().GetVideoBasePath(), $"NVR_{DateTime.Now:yyyyMMdd_HHmmss}.mp4"), Width = 380 });
+        var output = Row("File lưu", new TextBox { Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), $"NVR_{DateTime.Now:yyyyMMdd_HHmmss}.mp4"), Width = 380 });
         var browse = Row("", new Button { Text = "Chọn...", AutoSize = true });
         var download = Row("", new Button { Text = "⬇ Tải" });
         var status = Row("", new Label { AutoSize = true });
