@@ -3,7 +3,6 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-// Thống kê theo khoảng ngày
 public class DashboardForm : Form
 {
     private static readonly string[] StatusText = { "Chờ", "Đang ghi", "Hoàn thành", "Lỗi", "Đã hủy" };

@@ -3,9 +3,6 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>
-/// Màn hình chính: mở từng chức năng đã đăng ký trong Program.ServiceProvider
-/// </summary>
 public class MainForm : Form
 {
     private readonly IServiceProvider _services;

@@ -5,9 +5,6 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>
-/// Tìm video theo khoảng ngày và mã vận đơn; mở, xóa (máy + server).
-/// </summary>
 public class SearchForm : Form
 {
     private readonly IVideoService _videoService;

@@ -3,9 +3,6 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>
-/// Cài đặt (user_settings.json), sao lưu và khôi phục
-/// </summary>
 public class SettingsForm : Form
 {
     private readonly IBackupRestoreService _backup;

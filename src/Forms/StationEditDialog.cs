@@ -2,9 +2,6 @@ using PackagingRecorderWin.Models.Entities;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>
-/// Hộp thoại thêm/sửa bàn đóng gói (tên, vị trí, IP, trạng thái)
-/// </summary>
 public class StationEditDialog : Form
 {
     private readonly TextBox txtName = new() { Width = 250 };

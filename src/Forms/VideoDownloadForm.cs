@@ -3,7 +3,6 @@ using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Forms;
 
-/// <summary>Tải video từ NVR theo kênh và khoảng thời gian</summary>
 public class VideoDownloadForm : Form
 {
     public VideoDownloadForm(IServiceProvider services)

@@ -13,7 +13,6 @@ public class PackagingService : IPackagingService
 
     public PackagingService(IServiceProvider services) => _services = services;
 
-    // a scope per call
     private async Task<T> WithDb<T>(Func<AppDbContext, Task<T>> query)
     {
         using var scope = _services.CreateScope();

@@ -2,9 +2,6 @@ using System.Media;
 
 namespace PackagingRecorderWin.Services;
 
-/// <summary>
-/// 이벤트 알림음 (Windows 시스템 사운드)
-/// </summary>
 public class SoundService
 {
     public void PlayScan() => Play(SystemSounds.Beep);

@@ -2,9 +2,6 @@ using Microsoft.Extensions.Configuration;
 
 namespace PackagingRecorderWin.Services;
 
-/// <summary>
-/// 영상/DB/백업 경로와 디스크 공간 관리
-/// </summary>
 public class StorageService : IStorageService
 {
     private readonly IConfiguration _config;

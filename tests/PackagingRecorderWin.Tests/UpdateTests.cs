@@ -7,7 +7,6 @@ namespace PackagingRecorderWin.Tests;
 
 public class UpdateTests
 {
-    // the service against an in-test server
     static IUpdateService Start(Func<HttpListenerRequest, (int, byte[])> answer, out string url)
     {
         url = TestHost.Serve(answer);

@@ -1,8 +1,5 @@
 namespace PackagingRecorderWin.Models.Entities;
 
-/// <summary>
-/// 운송장 번호 하나의 포장 영상
-/// </summary>
 public class PackageVideo
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -17,9 +14,7 @@ public class PackageVideo
     public DateTime CreatedDate { get; set; } = DateTime.Now;
     public DateTime StartTime { get; set; } = DateTime.Now;
     public DateTime? EndTime { get; set; }
-    /// <summary>
-    /// 초 단위
-    /// </summary>
+    // 초 단위
     public int VideoDuration { get; set; }
     public long FileSize { get; set; }
     public string VideoFormat { get; set; } = "mp4";

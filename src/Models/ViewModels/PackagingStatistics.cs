@@ -1,8 +1,5 @@
 namespace PackagingRecorderWin.Models.ViewModels;
 
-/// <summary>
-/// 포장 통계 (기간별)
-/// </summary>
 public class PackagingStatistics
 {
     public int TotalVideos { get; set; }
@@ -14,9 +11,6 @@ public class PackagingStatistics
     public long TotalFileSize { get; set; }
 }
 
-/// <summary>
-/// 작업자별 성과 (포장건수 + 포장완료건수)
-/// </summary>
 public class OperatorPerformance
 {
     public string Operator { get; set; } = string.Empty;
