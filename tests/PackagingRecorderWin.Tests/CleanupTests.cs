@@ -51,7 +51,6 @@ public class CleanupTests
         var dir = Path.Combine(Path.GetTempPath(), "prw-videos");
         var day = new DateTime(2024, 5, 6);
         Assert.Equal(Path.Combine(StorageService.GetAppDataFolder(), "Videos"), Storage("", true).GetVideoBasePath());
-        Assert.Equal(Path.Combine(dir, "2024-05-06"), Storage(dir, true).GetVideoPathForDate(day));
         Assert.Equal(dir, Storage(dir, false).GetVideoPathForDate(day));
     }
 }

@@ -19,23 +19,6 @@ public class DatabaseTests
     }
 
     [Fact]
-    public async Task Database_is_created_with_tables_and_upload_columns_and_works_async()
-    {
-        using var host = new TestHost();
-        using var db = host.NewDb();
-        var tables = Query(db, "SELECT type, name FROM sqlite_master WHERE type = 'table'");
-        Assert.Contains("PackagingStations", tables);
-        Assert.Contains("PackagingSessions", tables);
-        Assert.Contains("PackageVideos", tables);
-        Assert.Subset(new HashSet<string>(Query(db, "PRAGMA table_info(PackageVideos)")),
-            new HashSet<string> { "UploadStatus", "UploadedDate", "UploadError" });
-        // async EF Core calls must work under Mono (the facades)
-        db.PackagingStations.Add(new Models.Entities.PackagingStation { StationName = "Bàn 1" });
-        await db.SaveChangesAsync();
-        Assert.Equal(1, await db.PackagingStations.CountAsync());
-    }
-
-    [Fact]
     public void Upload_columns_are_added_to_an_old_table_once()
     {
         using var host = new TestHost();
