@@ -5,8 +5,8 @@ here=$(cd "$(dirname "$0")" && pwd)
 export MONO_IOMAP=all
 pids=()
 for server in license_server upload_server update_server nvr_server ipcam_server; do
-  [ -f "$here/$server.py" ] && { python3 "$here/$server.py" & pids+=($!); }
+  python3 "$here/$server.py" & pids+=($!)
 done
-[ -f "$here/cameras.sh" ] && { bash "$here/cameras.sh" & pids+=($!); }
+bash "$here/cameras.sh" & pids+=($!)
 trap 'kill ${pids[*]} 2>/dev/null; pkill -P $$ 2>/dev/null' EXIT
 xvfb-run -a -s "-screen 0 1366x900x24" "$@" mono "$here/../src/bin/Debug/net48/PackagingRecorderWin.exe"

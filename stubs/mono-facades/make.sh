@@ -1,7 +1,5 @@
 #!/bin/bash
-# Mono facades (stand-in): replaces the NuGet ValueTask / IAsyncDisposable assemblies in an output
-# folder by facades of the same name, version and public key that forward to Mono's mscorlib,
-# so EF Core's async calls work under Mono. Usage: make.sh OUTDIR
+# Mono facades (stand-in) replacing the NuGet ValueTask / IAsyncDisposable assemblies in OUTDIR
 here=$(cd "$(dirname "$0")" && pwd); out=$1
 for pair in System.Threading.Tasks.Extensions:ValueTask Microsoft.Bcl.AsyncInterfaces:AsyncInterfaces; do
   name=${pair%%:*}; dll="$out/$name.dll"
