@@ -74,7 +74,7 @@ public class CameraService
     public void StartRecording(string wideOutPath, string? closeOutPath)
     {
         _ = StopRecordingAsync();
-        var s = new RecordingSession { WideTempPath = wideOutPath, CloseTempPath = closeOutPath ?? "", SingleWebcamMode = closeOutPath == null, StartTime = DateTime.Now, IsActive = true };
+        var s = new RecordingSession();
         s.FfmpegWide = Encoder(wideOutPath, s.Encoder);
         s.StdinWide = s.FfmpegWide.StandardInput.BaseStream;
         if (closeOutPath != null)
@@ -94,7 +94,6 @@ public class CameraService
 
     private Task Finish(RecordingSession s)
     {
-        s.IsActive = false;
         // stdin EOF -> FFmpeg writes the trailer and exits
         s.StdinWide.Close();
         s.StdinClose?.Close();
