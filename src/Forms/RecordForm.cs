@@ -157,16 +157,7 @@ public class RecordForm : Form
         lblStatus.Text = "✔ Đã lưu: " + video.TrackingNumber;
         await UpdateCountAsync();
         _sound.PlaySuccess();
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                var composite = await _video.CompositeVideosAsync(video.Id, _single ? null : video.TrackingNumber);
-                await _video.GenerateThumbnailAsync(composite ?? _video.GetVideoPaths(video.WideAngleVideoPath).aviPath, video.Id);
-                await Get<IVideoUploadService>().UploadVideoAsync(video.Id);
-            }
-            catch (Exception ex) { Serilog.Log.Error(ex, "Post-processing {Tracking}", video.TrackingNumber); }
-        });
+        _ = Task.Run(() => _video.PostProcessAsync(Get<IVideoUploadService>(), video, !_single));
     }
 
     private async Task RunAsync(Func<Task> work)

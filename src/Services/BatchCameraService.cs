@@ -92,16 +92,7 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         await video.StopVideoAsync(clip.Id);
         StatusChanged?.Invoke(st, "✔ Đã lưu: " + clip.TrackingNumber);
         // nền: ghép, ảnh thu nhỏ, tải lên (bàn ghi tiếp ngay)
-        st.Post = Task.Run(async () =>
-        {
-            try
-            {
-                var composite = await video.CompositeVideosAsync(clip.Id, st.Camera.HasCloseUp ? clip.TrackingNumber : null);
-                await video.GenerateThumbnailAsync(composite ?? video.GetVideoPaths(clip.WideAngleVideoPath).aviPath, clip.Id);
-                await upload.UploadVideoAsync(clip.Id);
-            }
-            catch (Exception ex) { logger.LogError(ex, "Post-processing {Tracking}", clip.TrackingNumber); }
-        });
+        st.Post = Task.Run(() => video.PostProcessAsync(upload, clip, st.Camera.HasCloseUp));
     }
 
     public async Task StopAsync()

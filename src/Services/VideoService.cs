@@ -244,3 +244,18 @@ public class VideoService(IServiceProvider serviceProvider, IStorageService stor
         return null;
     }
 }
+
+public static class VideoPostProcessing
+{
+    /// <summary>Clip đã lưu: ghép, ảnh thu nhỏ, tải lên (lỗi chỉ ghi log)</summary>
+    public static async Task PostProcessAsync(this IVideoService video, IVideoUploadService upload, PackageVideo clip, bool closeUp)
+    {
+        try
+        {
+            var composite = await video.CompositeVideosAsync(clip.Id, closeUp ? clip.TrackingNumber : null);
+            await video.GenerateThumbnailAsync(composite ?? video.GetVideoPaths(clip.WideAngleVideoPath).aviPath, clip.Id);
+            await upload.UploadVideoAsync(clip.Id);
+        }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Post-processing {Tracking}", clip.TrackingNumber); }
+    }
+}
