@@ -25,12 +25,14 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
     }
 
     public List<Station> Stations { get; } = new();
+    private bool _stopping;
     /// <summary>(station, wide frame): the handler owns the frame</summary>
     public event Action<Station, Bitmap>? FrameReceived;
     public event Action<Station, string>? StatusChanged;
 
     public async Task StartAsync(string operatorName)
     {
+        _stopping = false;
         using (var scope = services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -65,7 +67,7 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         await st.Lock.WaitAsync();
         try
         {
-            if (code != null && code == st.Current?.TrackingNumber) return;
+            if (code != null && (_stopping || code == st.Current?.TrackingNumber)) return;
             st.LastScan = DateTime.Now;
             await StopClipAsync(st);
             if (code == null) return;
@@ -95,16 +97,18 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         st.Post = Task.Run(() => video.PostProcessAsync(upload, clip, st.Camera.HasCloseUp));
     }
 
+    /// <summary>From the call on no clip starts; open clips are saved, then their post-processing awaited</summary>
     public async Task StopAsync()
     {
+        _stopping = true;
         foreach (var st in Stations)
         {
             await OnCodeAsync(st, null);
-            await st.Post;
             st.Camera.Camera.Stop();
             st.Session.Status = PackagingStatus.Completed;
             st.Session.EndTime = DateTime.Now;
         }
+        await Task.WhenAll(Stations.Select(s => s.Post));
         using var scope = services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         db.PackagingSessions.UpdateRange(Stations.Select(s => s.Session));

@@ -24,7 +24,11 @@ public class BatchTests
         Assert.EndsWith("title=127.0.0.3", batch.Stations[1].Camera.GetInputs(batch.Stations[1].Info).wide);
         foreach (var st in batch.Stations) await batch.OnCodeAsync(st, "VN" + st.Info.StationName);
         await Task.Delay(1500);
-        await batch.StopAsync();
+        var stations = batch.Stations.ToList();
+        var stop = batch.StopAsync();
+        // codes seen after the stop start no clip
+        foreach (var st in stations) await batch.OnCodeAsync(st, "LATE");
+        await stop;
 
         using var check = host.NewDb();
         var rows = check.PackageVideos.ToList().Select(v => (v.TrackingNumber, check.PackagingSessions.Find(v.SessionId).StationId, File.Exists(v.CompositeVideoPath)));
