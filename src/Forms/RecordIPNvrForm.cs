@@ -46,7 +46,7 @@ public class RecordIPNvrForm : Form
             using var db = Db();
             cboStation.DataSource = await db.PackagingStations.Where(x => x.IsActive).OrderBy(x => x.Id).ToListAsync();
         };
-        FormClosed += async (s, e) => { StopParcel(); await SaveSessionAsync(null); };
+        FormClosed += async (s, e) => { _ = StopParcel(); await SaveSessionAsync(null); };
     }
 
     private AppDbContext Db() => _services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
@@ -76,7 +76,7 @@ public class RecordIPNvrForm : Form
             Log("⚠ Chọn bàn và nhập mã vận đơn");
             return;
         }
-        StopParcel();
+        _ = StopParcel();
         try
         {
             if (_session?.StationId != st.Id || _session.Operator != txtOperator.Text)
@@ -90,17 +90,17 @@ public class RecordIPNvrForm : Form
         }
     }
 
-    private void StopParcel()
+    private Task StopParcel()
     {
-        if (_current is not { } c) return;
+        if (_current is not { } c) return Task.CompletedTask;
         _current = null;
-        var end = DateTime.Now;
         var temp = Path.Combine(Path.GetTempPath(), c.Id + ".mp4");
-        Log($"⏹ {c.Tracking}: {c.Start:HH:mm:ss} - {end:HH:mm:ss}, đang tải...");
-        Task.Run(async () =>
+        return Task.Run(async () =>
         {
             try
             {
+                var end = (await _video.StopVideoAsync(c.Id)).EndTime!.Value;
+                Log($"⏹ {c.Tracking}: {c.Start:HH:mm:ss} - {end:HH:mm:ss}, đang tải...");
                 if (!await _services.GetRequiredService<IDahuaNvrService>().DownloadVideoAsync(c.Channel, c.Start, end, temp))
                 {
                     await _video.DeleteVideoAsync(c.Id);
@@ -108,6 +108,7 @@ public class RecordIPNvrForm : Form
                 }
                 var v = await _video.SaveVideoFromLocalFilesAsync(c.Id, temp, null);
                 Log($"✅ {c.Tracking}: {v.VideoDuration}s → {v.WideAngleVideoPath}");
+                await _video.PostProcessAsync(_services.GetRequiredService<IVideoUploadService>(), v, false);
             }
             catch (Exception ex)
             {
