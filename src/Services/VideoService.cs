@@ -20,6 +20,8 @@ public class VideoService(IServiceProvider serviceProvider, IStorageService stor
         if (string.IsNullOrWhiteSpace(trackingNumber))
             throw new ArgumentException("Mã vận đơn trống", nameof(trackingNumber));
         trackingNumber = trackingNumber.Trim();
+        if (!storage.EnsureSpaceAvailable(config.GetValue("VideoStorage:MaxVideoSizeMB", 500) * 1024L * 1024))
+            throw new IOException("Ổ đĩa không đủ dung lượng trống để ghi video mới.");
         return WithDb(async db =>
         {
             var session = await db.PackagingSessions.FindAsync(sessionId) ?? throw new InvalidOperationException("Không có phiên");

@@ -58,6 +58,14 @@ public class VideoServiceTests : IDisposable
     public Task Empty_tracking_number_is_refused() => Assert.ThrowsAsync<ArgumentException>(() => Svc.StartVideoAsync(Guid.NewGuid(), " "));
 
     [Fact]
+    public Task No_clip_starts_without_room_for_its_maximum_size()
+    {
+        using var host = new TestHost(new() { ["Storage:CriticalFreeSpaceGB"] = "0", ["VideoStorage:MaxVideoSizeMB"] = "1000000000" },
+            s => s.AddSingleton<IStorageService, StorageService>().AddSingleton<IVideoService, VideoService>());
+        return Assert.ThrowsAsync<IOException>(() => host.Services.GetRequiredService<IVideoService>().StartVideoAsync(Guid.NewGuid(), "VN1"));
+    }
+
+    [Fact]
     public async Task Search_by_tracking_and_whole_days_then_delete()
     {
         var first = await Start("GHN111");
