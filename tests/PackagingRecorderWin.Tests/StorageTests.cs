@@ -1,11 +1,13 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using PackagingRecorderWin.Data;
 using PackagingRecorderWin.Models.Entities;
 using PackagingRecorderWin.Services;
 
 namespace PackagingRecorderWin.Tests;
 
-public class CleanupTests
+public class StorageTests
 {
     [Fact]
     public async Task Cleanup_purges_old_then_oversize_clips_keeps_newest_and_backups_warns_low_disk()
@@ -52,5 +54,29 @@ public class CleanupTests
         var day = new DateTime(2024, 5, 6);
         Assert.Equal(Path.Combine(StorageService.GetAppDataFolder(), "Videos"), Storage("", true).GetVideoBasePath());
         Assert.Equal(dir, Storage(dir, false).GetVideoPathForDate(day));
+    }
+
+    [Fact]
+    public async Task Settings_merge_over_the_defaults_and_are_saved_and_a_backup_brings_old_rows_back()
+    {
+        using var host = new TestHost(new() { ["Storage:KeepLatestDays"] = "7" }, s => s.AddSingleton<IUserSettingsService, UserSettingsService>()
+            .AddSingleton<IStorageService, StorageService>().AddSingleton<IBackupRestoreService, BackupRestoreService>());
+        var settings = host.Services.GetRequiredService<IUserSettingsService>();
+        File.WriteAllText(settings.GetSettingsFilePath(), "{\"VideoEncoding\":{\"CRF\":30}}");
+        var s = settings.Load();
+        Assert.Equal((7, 30), (s.Storage.KeepLatestDays, s.VideoEncoding.CRF));
+        s.VideoStorage.MaxVideoSizeMB = 300;
+        settings.Save(s);
+        Assert.Equal(300, settings.Load().VideoStorage.MaxVideoSizeMB);
+
+        var path = host.Services.GetRequiredService<IStorageService>().GetDatabasePath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        AppDbContext Db() => new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite("Data Source=" + path).Options);
+        using (var db = Db()) { db.Database.EnsureDeleted(); db.Database.EnsureCreated(); db.Add(new PackagingStation { StationName = "Bàn 1" }); db.SaveChanges(); }
+        var backup = host.Services.GetRequiredService<IBackupRestoreService>();
+        var zip = await backup.CreateBackupAsync();
+        using (var db = Db()) { db.RemoveRange(db.PackagingStations); db.SaveChanges(); }
+        Assert.True(await backup.RestoreBackupAsync(zip));
+        using (var db = Db()) Assert.Equal("Bàn 1", db.PackagingStations.Single().StationName);
     }
 }
