@@ -7,9 +7,6 @@ using PackagingRecorderWin.Models.Entities;
 
 namespace PackagingRecorderWin.Services;
 
-/// <summary>
-/// 주기적 정리: 백업, 오래된 백업/영상 삭제, 고아 파일, 저장 공간 경고
-/// </summary>
 public class AutoCleanupService : IAutoCleanupService
 {
     private const long GB = 1024L * 1024 * 1024;

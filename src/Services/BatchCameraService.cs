@@ -97,7 +97,6 @@ public class BatchCameraService(IServiceProvider services, IVideoService video, 
         st.Post = Task.Run(() => video.PostProcessAsync(upload, clip, st.Camera.HasCloseUp));
     }
 
-    /// <summary>From the call on no clip starts; open clips are saved, then their post-processing awaited</summary>
     public async Task StopAsync()
     {
         _stopping = true;

@@ -3,9 +3,6 @@ using ZXing;
 
 namespace PackagingRecorderWin.Services;
 
-/// <summary>
-/// 카메라 프레임에서 운송장번호(QR/바코드) 인식, ScanConfig 쿨다운 적용
-/// </summary>
 public class QrScanService
 {
     private readonly BarcodeReader _reader = new()

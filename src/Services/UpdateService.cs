@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 
 namespace PackagingRecorderWin.Services;
 
-// Kiểm tra, tải (kiểm SHA-256) và áp dụng bản cập nhật qua Updater.exe
 public class UpdateService : IUpdateService
 {
     private readonly HttpClient _http;

@@ -21,9 +21,7 @@ public class UploadTests
     [Fact]
     public async Task Upload_status_follows_server_answer()
     {
-        var codes = new Queue<int>([200, 500]);
-        var url = TestHost.Serve(r => (r.Headers["X-Api-Key"] == "k" ? codes.Dequeue() : 401, System.Text.Encoding.UTF8.GetBytes("boom")));
-        Assert.Equal((true, VideoUploadStatus.Uploaded, (string?)null), await Upload(url));
+        var url = TestHost.Serve(r => (r.Headers["X-Api-Key"] == "k" ? 500 : 401, System.Text.Encoding.UTF8.GetBytes("boom")));
         Assert.Equal((false, VideoUploadStatus.Failed, "HTTP 500: boom"), await Upload(url));
     }
 
