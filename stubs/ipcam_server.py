@@ -26,7 +26,7 @@ class Camera(BaseHTTPRequestHandler):
         except OSError:
             pass
         finally:
-            ff.kill()
+            ff.kill(); ff.wait()
 
 for ip in ips:
     threading.Thread(target=ThreadingHTTPServer((ip, 18090), Camera).serve_forever).start()
