@@ -301,6 +301,7 @@ namespace PackagingRecorderWin.Forms
                 }
                 catch (Exception ex)
                 {
+                    _dbContext.Entry(station).State = EntityState.Detached;
                     MessageBox.Show($"Lỗi khi lưu: {ex.Message}", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -410,25 +411,22 @@ namespace PackagingRecorderWin.Forms
             var station = (PackagingStation)dgvStations.CurrentRow.DataBoundItem;
             if (station == null) return;
 
-            // Kiểm tra nếu bàn đang có phiên ghi hình đang hoạt động
-            bool hasActiveSession = await _dbContext.PackagingSessions
-                .AnyAsync(s => s.StationId == station.Id && s.Status == PackagingStatus.Recording);
-            // Only sessions with Recording status block deletion. Sessions in other states do not.
-            if (hasActiveSession)
-            {
-                MessageBox.Show("Không thể xóa bàn đang có phiên ghi hình đang hoạt động.", "Cảnh báo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-
-            var confirm = MessageBox.Show($"Bạn có chắc chắn muốn xóa bàn '{station.StationName}'?\nHành động này không thể khôi phục.",
-                "Xác nhận xóa", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-            if (confirm != DialogResult.Yes) return;
-
             try
             {
-                // Remove is inside the try so that a failed save reports the error. The entity
-                // stays marked Deleted in the shared context until the next successful save or
-                // reload.
+                // Kiểm tra nếu bàn đang có phiên ghi hình đang hoạt động
+                bool hasActiveSession = await _dbContext.PackagingSessions
+                    .AnyAsync(s => s.StationId == station.Id && s.Status == PackagingStatus.Recording);
+                // Only sessions with Recording status block deletion. Sessions in other states do not.
+                if (hasActiveSession)
+                {
+                    MessageBox.Show("Không thể xóa bàn đang có phiên ghi hình đang hoạt động.", "Cảnh báo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
+
+                var confirm = MessageBox.Show($"Bạn có chắc chắn muốn xóa bàn '{station.StationName}'?\nHành động này không thể khôi phục.",
+                    "Xác nhận xóa", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+                if (confirm != DialogResult.Yes) return;
+
                 _dbContext.PackagingStations.Remove(station);
                 await _dbContext.SaveChangesAsync();
                 await LoadStationsAsync();
@@ -436,6 +434,7 @@ namespace PackagingRecorderWin.Forms
             }
             catch (Exception ex)
             {
+                _dbContext.Entry(station).State = EntityState.Unchanged;
                 MessageBox.Show($"Lỗi khi xóa: {ex.Message}", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

@@ -38,19 +38,22 @@ namespace PackagingRecorderWin.Services
                     // The database is first copied with FileShare.Read so the zip is built from a
                     // snapshot; this open fails if another handle holds write access without read
                     // sharing.
-                    using (var src = new FileStream(dbPath, FileMode.Open, FileAccess.Read, FileShare.Read))
-                    using (var dest = new FileStream(tempDb, FileMode.Create, FileAccess.Write))
-                        src.CopyTo(dest);
-
-                    using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write))
-                    using (var archive = new ZipArchive(fs, ZipArchiveMode.Create))
+                    try
                     {
-                        archive.CreateEntryFromFile(tempDb, "packaging.db");
-                    }
+                        using (var src = new FileStream(dbPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        using (var dest = new FileStream(tempDb, FileMode.Create, FileAccess.Write))
+                            src.CopyTo(dest);
 
-                    // The temp copy is only deleted on success; an exception earlier leaves it in
-                    // the temp folder.
-                    File.Delete(tempDb);
+                        using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write))
+                        using (var archive = new ZipArchive(fs, ZipArchiveMode.Create))
+                        {
+                            archive.CreateEntryFromFile(tempDb, "packaging.db");
+                        }
+                    }
+                    finally
+                    {
+                        File.Delete(tempDb);
+                    }
 
                     _logger.LogInformation("Backup created: {BackupPath}", zipPath);
                     return zipPath;
@@ -82,12 +85,10 @@ namespace PackagingRecorderWin.Services
                     {
                         using (var archive = ZipFile.OpenRead(backupFilePath))
                         {
-                            // Flexible extraction: prefer exact name, otherwise take first entry
+                            // Flexible extraction: prefer exact name, otherwise take first .db entry
                             var entry = archive.GetEntry("packaging.db");
-                            // Archives without a packaging.db entry fall back to their first
-                            // entry, whatever it contains.
                             if (entry == null)
-                                entry = archive.Entries.FirstOrDefault();
+                                entry = archive.Entries.FirstOrDefault(e => e.Name.EndsWith(".db"));
                             if (entry == null) throw new InvalidDataException("No database file found in backup");
 
                             // Extracting to a temp file first means a corrupt archive fails before

@@ -142,7 +142,7 @@ namespace PackagingRecorderWin.Services
         }
 
         /// <summary>
-        /// Retries at most 50 not-yet-uploaded or failed videos per pass, oldest first, one at a
+        /// Retries at most 50 not-yet-uploaded or failed videos per pass, newest first, one at a
         /// time; others wait for later passes.
         /// </summary>
         public async Task RetryPendingUploadsAsync()
@@ -155,7 +155,7 @@ namespace PackagingRecorderWin.Services
             var pending = await db.PackageVideos
                 .Where(v => v.UploadStatus == VideoUploadStatus.NotUploaded
                          || v.UploadStatus == VideoUploadStatus.Failed)
-                .OrderBy(v => v.CreatedDate)
+                .OrderByDescending(v => v.CreatedDate)
                 .Select(v => v.Id)
                 .Take(50)
                 .ToListAsync();

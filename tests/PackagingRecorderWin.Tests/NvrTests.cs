@@ -10,7 +10,6 @@ namespace PackagingRecorderWin.Tests;
 
 public class NvrTests
 {
-    // The services talk to the NVR stand-in, started here on a free port (its password: admin123), and to an in-test upload server.
     private static async Task<T> WithNvr<T>(string password, Func<TestHost, Task<T>> work)
     {
         var port = TestHost.FreePort();

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,6 +78,8 @@ public class StorageTests
         var zip = await backup.CreateBackupAsync();
         using (var db = Db()) { db.RemoveRange(db.PackagingStations); db.SaveChanges(); }
         Assert.True(await backup.RestoreBackupAsync(zip));
+        using (var z = new ZipArchive(File.Create(zip), ZipArchiveMode.Create)) z.CreateEntry("readme.txt");
+        Assert.False(await backup.RestoreBackupAsync(zip));
         using (var db = Db()) Assert.Equal("Bàn 1", db.PackagingStations.Single().StationName);
     }
 }
