@@ -351,6 +351,7 @@ namespace PackagingRecorderWin.Forms
                 }
                 catch (Exception ex)
                 {
+                    _dbContext.Entry(station).CurrentValues.SetValues(_dbContext.Entry(station).OriginalValues);
                     MessageBox.Show($"Lỗi khi lưu: {ex.Message}", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -397,6 +398,7 @@ namespace PackagingRecorderWin.Forms
             }
             catch (Exception ex)
             {
+                _dbContext.Entry(station).CurrentValues.SetValues(_dbContext.Entry(station).OriginalValues);
                 MessageBox.Show($"Lỗi khi cập nhật trạng thái: {ex.Message}", "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

@@ -7,9 +7,6 @@ using PackagingRecorderWin.Data;
 
 namespace PackagingRecorderWin.Tests;
 
-/// <summary>
-/// A service provider wired like Program's, over a temporary database and the given settings.
-/// </summary>
 public sealed class TestHost : IDisposable
 {
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "prw-tests-" + Guid.NewGuid().ToString("N"));

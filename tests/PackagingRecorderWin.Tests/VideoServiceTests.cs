@@ -7,7 +7,8 @@ namespace PackagingRecorderWin.Tests;
 
 public class VideoServiceTests : IDisposable
 {
-    private readonly TestHost _host = new(register: s => s.AddSingleton<IStorageService, StorageService>().AddSingleton<IVideoService, VideoService>());
+    private static void Register(ServiceCollection s) => s.AddSingleton<IStorageService, StorageService>().AddSingleton<IVideoService, VideoService>();
+    private readonly TestHost _host = new(register: Register);
     private IVideoService Svc => _host.Services.GetRequiredService<IVideoService>();
     public void Dispose() => _host.Dispose();
 
@@ -60,8 +61,7 @@ public class VideoServiceTests : IDisposable
     [Fact]
     public Task No_clip_starts_without_room_for_its_maximum_size()
     {
-        using var host = new TestHost(new() { ["Storage:CriticalFreeSpaceGB"] = "0", ["VideoStorage:MaxVideoSizeMB"] = "1000000000" },
-            s => s.AddSingleton<IStorageService, StorageService>().AddSingleton<IVideoService, VideoService>());
+        using var host = new TestHost(new() { ["Storage:CriticalFreeSpaceGB"] = "0", ["VideoStorage:MaxVideoSizeMB"] = "1000000000" }, Register);
         return Assert.ThrowsAsync<IOException>(() => host.Services.GetRequiredService<IVideoService>().StartVideoAsync(Guid.NewGuid(), "VN1"));
     }
 
