@@ -1,10 +1,9 @@
 using System.Diagnostics;
-using DiagProcess = System.Diagnostics.Process;   // <-- alias
 namespace PackagingRecorderWin.Services;
 
 
 /// <summary>
-/// Models an in‑flight multi‑camera FFmpeg recording job.
+/// Models an in-flight multi-camera FFmpeg recording job.
 /// </summary>
 public sealed class RecordingSession
 {
@@ -12,8 +11,8 @@ public sealed class RecordingSession
     /// <summary>
     /// Null until the wide-camera encoder process is started, so callers must check before use.
     /// </summary>
-    public DiagProcess? FfmpegWide  { get; set; }  
-    public DiagProcess? FfmpegClose { get; set; }  
+    public Process? FfmpegWide  { get; set; }
+    public Process? FfmpegClose { get; set; }
     /// <summary>
     /// Not initialised here, so it can be null before a recording starts despite the non-nullable
     /// type.
