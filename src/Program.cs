@@ -122,7 +122,7 @@ namespace PackagingRecorderWin
                 // Apply lightweight, idempotent runtime migrations (add missing columns)
                 db.EnsureUploadColumnsExist();
 
-                Log.Information("Database ensured at {DbPath}", Path.Combine(dataDir, "packaging.db"));
+                Log.Information("Database ensured at {DbPath}", dbPath);
             }
             catch (Exception ex)
             {
