@@ -254,21 +254,20 @@ namespace PackagingRecorderWin.Forms
 
         private void SearchStations(string keyword)
         {
-            var currentList = _allStations;
             // This returns early when text changes before the first load finishes or after a
             // failed load.
-            if (_bindingSource == null || currentList == null) return;
+            if (_bindingSource == null || _allStations == null) return;
 
             if (string.IsNullOrWhiteSpace(keyword))
             {
                 // An empty or whitespace keyword restores the full list.
-                _bindingSource.DataSource = new BindingList<PackagingStation>(currentList); // Reset filter
+                _bindingSource.DataSource = new BindingList<PackagingStation>(_allStations); // Reset filter
                 return;
             }
 
             // The match uses string.Contains, which is ordinal and case-sensitive. For example,
             // "ban" does not match "Ban 1".
-            var filtered = currentList.Where(s =>
+            var filtered = _allStations.Where(s =>
                 s.StationName.Contains(keyword) ||
                 s.IPAddress.Contains(keyword)).ToList();
 

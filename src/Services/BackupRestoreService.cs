@@ -131,8 +131,7 @@ namespace PackagingRecorderWin.Services
         {
             var files = GetBackupFiles();
             if (files.Count <= keepCount) return;
-            var toDelete = files.Skip(keepCount);
-            foreach (var f in toDelete)
+            foreach (var f in files.Skip(keepCount))
             {
                 // A file that cannot be deleted is skipped silently and will be tried again on the
                 // next call.
